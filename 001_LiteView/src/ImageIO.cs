@@ -239,9 +239,14 @@ namespace LiteView
 
         public static Bitmap RotateFlip(Image img, RotateFlipType t)
         {
-            Bitmap b = ToPArgb(img);
-            b.RotateFlip(t);
-            return b;
+            using (Bitmap b = ToPArgb(img))
+            {
+                // libgdiplus frees the pixels of a bitmap that has been drawn on twice when it is
+                // rotated, so the rotation works on an untouched copy.
+                Bitmap c = b.Clone(new Rectangle(Point.Empty, b.Size), b.PixelFormat);
+                c.RotateFlip(t);
+                return c;
+            }
         }
 
         /// <summary>
