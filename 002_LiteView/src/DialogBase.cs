@@ -29,11 +29,11 @@ namespace LiteView {
         /// 확인·취소. Accept가 거짓이면 대화상자가 닫히지 않는다.
         /// </summary>
         protected void AddButtons(string okText) {
-            Button ok = Ui.Btn(okText, null); ok.DialogResult = DialogResult.OK;
+            Button ok = Ui.Btn(okText, null);
             Button cancel = Ui.Btn("취소", null); cancel.DialogResult = DialogResult.Cancel;
-            // Setting DialogResult back to None cancels the close the OK button would otherwise
-            // trigger, so a failed Accept leaves the dialog open with its input intact.
-            ok.Click += delegate { if (!Accept()) DialogResult = DialogResult.None; };
+            // DialogResult is set only once Accept agrees, so a failed Accept leaves the dialog
+            // open with its input intact (Mono closes a modal form as soon as it is set).
+            ok.Click += delegate { if (Accept()) DialogResult = DialogResult.OK; };
             AcceptButton = ok; CancelButton = cancel;
 
             FlowLayoutPanel row = Ui.Row(ok, cancel);
