@@ -1460,8 +1460,10 @@ namespace LiteView
                 {
                     src.Save(png, ImageFormat.Png);
                     var data = new DataObject();
-                    data.SetData(DataFormats.Bitmap, true, flat);
-                    data.SetData("PNG", false, png);
+                    // Mono's clipboard keeps the objects themselves, so it gets copies that the
+                    // usings leave alone.
+                    data.SetData(DataFormats.Bitmap, true, new Bitmap(flat));
+                    data.SetData("PNG", false, new MemoryStream(png.ToArray()));
                     Clipboard.SetDataObject(data, true);
                     Flash((hasSel ? "선택 영역" : "전체 이미지") + "을 복사했습니다 (" + src.Width + " × " + src.Height + ")");
                 }
