@@ -84,7 +84,9 @@ namespace LiteView
                     i++; j++;
                 }
             }
-            return (a.Length - i) - (b.Length - j);
+            int rest = (a.Length - i) - (b.Length - j);
+            // Names that differ only in leading zeros ("img01", "img1") still get a fixed order.
+            return rest != 0 ? rest : string.CompareOrdinal(a, b);
         }
 
         // ---------------- reading ----------------
