@@ -23,7 +23,6 @@ namespace LiteView
         private static readonly string[] gdiExts = { ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tif", ".tiff", ".ico" };
         private static readonly string[] wicExts = { ".webp", ".heic", ".heif", ".avif", ".jxr" };
         private static readonly string[] writableExts = { ".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff" };
-        private static readonly string[] paintExts = { ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tif", ".tiff", ".ico" };
         /// <summary>
         /// The filter order of MainForm.AskSavePath: 1 PNG, 2 JPEG, 3 BMP, 4 GIF, 5 TIFF.
         /// </summary>
@@ -36,7 +35,8 @@ namespace LiteView
         public static bool IsSupported(string path) { return gdiExts.Contains(Ext(path)) || wicExts.Contains(Ext(path)); }
         public static bool IsJpeg(string path) { return Ext(path) == ".jpg" || Ext(path) == ".jpeg"; }
         public static bool IsWritable(string path) { return writableExts.Contains(Ext(path)); }
-        public static bool PaintCanOpen(string path) { return paintExts.Contains(Ext(path)); }
+        /// <summary>Paint opens what System.Drawing reads.</summary>
+        public static bool PaintCanOpen(string path) { return gdiExts.Contains(Ext(path)); }
 
         public static int FilterIndexForExt(string ext)
         {
