@@ -3,8 +3,8 @@
  * JPG PNG BMP GIF TIFF ICO go through System.Drawing; WebP HEIC HEIF AVIF JXR go through the
  * Windows Imaging Component in LoadWic, kept in a method of its own so that a runtime without WPF
  * fails only on those formats. Every transform returns a new 32bpp premultiplied Bitmap and leaves
- * its input as it was. Where the GDI+ in use neither reads nor writes a JPEG's EXIF block (libgdiplus),
- * ReadExif and WriteExif do it from the file's bytes, so EXIF survives a save either way.
+ * its input as it was. ReadExif reads a JPEG's EXIF block from the file's bytes, and WriteExif writes
+ * it where the encoder did not (libgdiplus), so EXIF survives a save either way.
  */
 using System;
 using System.Collections.Generic;
@@ -110,7 +110,8 @@ namespace LiteView
             li.HasAlpha = Image.IsAlphaPixelFormat(img.PixelFormat) || (img.Flags & (int)ImageFlags.HasAlpha) != 0;
             li.FormatName = FormatName(img.RawFormat);
             try { li.Props = img.PropertyItems; } catch { li.Props = new PropertyItem[0]; }
-            if (li.Props.Length == 0 && img.RawFormat.Equals(ImageFormat.Jpeg)) li.Props = ReadExif(bytes);
+            // libgdiplus may give a JPEG's values in the file's byte order, so the file's own bytes win.
+            if (img.RawFormat.Equals(ImageFormat.Jpeg)) { PropertyItem[] own = ReadExif(bytes); if (own.Length > 0) li.Props = own; }
             return li;
         }
 

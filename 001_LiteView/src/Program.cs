@@ -154,10 +154,10 @@ namespace LiteView
                 string firstDir = files.Length > 0 ? Path.GetDirectoryName(Path.GetFullPath(files[0])) : null;
                 var dlg = new BatchDialog(firstDir, files, Settings.Load());
                 dlg.MakeStandalone();
-                // The server starts before Application.Run, but it waits for the window handle
-                // before delivering anything.
+                // The server starts before ShowDialog, but it waits for the window handle
+                // before delivering anything. Shown modally, so 닫기 and Esc close it.
                 StartPipeServer(dlg);
-                Application.Run(dlg);
+                dlg.ShowDialog();
             }
         }
 

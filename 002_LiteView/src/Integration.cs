@@ -136,12 +136,12 @@ namespace LiteView {
 
         /// <summary>
         /// A running exe cannot delete itself, so a hidden cmd.exe waits for this process to end,
-        /// then removes the exe and its folder.
+        /// then removes the exe, and its folder if that is then empty.
         /// </summary>
         public static void DeleteSelfLater(string exe) {
             string dir = Path.GetDirectoryName(exe);
             Process.Start(new ProcessStartInfo("cmd.exe",
-                "/c timeout /t 2 /nobreak > nul & del /f /q \"" + exe + "\" & rmdir /s /q \"" + dir + "\"") {
+                "/c timeout /t 2 /nobreak > nul & del /f /q \"" + exe + "\" & rmdir /q \"" + dir + "\"") {
                 UseShellExecute = false, CreateNoWindow = true,
                 // cmd.exe must not sit in the folder it is about to remove.
                 WorkingDirectory = Path.GetTempPath() });

@@ -66,18 +66,22 @@ namespace LiteView.Tests {
     public class ImageIOTests : TempDir {
         [Fact]
         public void JpegSaveKeepsExifOfEachDirectory() {
-            string src = P("src.jpg"), dst = P("dst.jpg");
-            Sh("convert", "-size 30x20 xc:red \"" + src + "\"");
-            Sh("exiftool", "-q -overwrite_original -Make=TestCam -Orientation#=6 -ExposureTime=1/250 -GPSAltitude=123.5 \"" + src + "\"");
-            using (var li = ImageIO.Load(src)) ImageIO.Save(li.Image, dst, 90, li.Props);
-            using (var li = ImageIO.Load(dst)) {
-                Assert.Equal("TestCam", ImageIO.ExifText(li.Props, 271));          // main directory, text
-                Assert.Equal(6, ImageIO.ExifShort(li.Props, 274));                  // main directory, short
-                Assert.Equal(1 / 250.0, ImageIO.ExifRational(li.Props, 33434));     // EXIF directory
-                Assert.Equal(123.5, ImageIO.ExifRational(li.Props, 6));             // GPS directory
-                Assert.Null(ImageIO.ExifText(li.Props, 305));                       // missing tag
-                Assert.Null(ImageIO.ExifRational(li.Props, 37386));
-                Assert.Null(ImageIO.ExifShort(li.Props, 41987));
+            // Intel and Motorola byte order; GDI+ may hand the latter's values over unswapped.
+            foreach (string order in new[] { "II", "MM" }) {
+                string src = P(order + ".jpg"), dst = P(order + "_dst.jpg");
+                Sh("convert", "-size 3000x2000 xc:red \"" + src + "\"");   // over 64 KB: libgdiplus then reads EXIF itself
+                Sh("exiftool", "-q -overwrite_original -ExifByteOrder=" + order + " -Make=TestCam -Orientation#=6 -ISO=800 -ExposureTime=1/250 -GPSAltitude=123.5 \"" + src + "\"");
+                using (var li = ImageIO.Load(src)) ImageIO.Save(li.Image, dst, 90, li.Props);
+                using (var li = ImageIO.Load(dst)) {
+                    Assert.Equal("TestCam", ImageIO.ExifText(li.Props, 271));          // main directory, text
+                    Assert.Equal(6, ImageIO.ExifShort(li.Props, 274));                  // main directory, short
+                    Assert.Equal(800, ImageIO.ExifShort(li.Props, 34855));
+                    Assert.Equal(1 / 250.0, ImageIO.ExifRational(li.Props, 33434));     // EXIF directory
+                    Assert.Equal(123.5, ImageIO.ExifRational(li.Props, 6));             // GPS directory
+                    Assert.Null(ImageIO.ExifText(li.Props, 305));                       // missing tag
+                    Assert.Null(ImageIO.ExifRational(li.Props, 37386));
+                    Assert.Null(ImageIO.ExifShort(li.Props, 41987));
+                }
             }
             Assert.Null(ImageIO.ExifText(null, 271));
             Assert.Null(ImageIO.ExifRational(null, 33434));

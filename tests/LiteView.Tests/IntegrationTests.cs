@@ -94,5 +94,20 @@ namespace LiteView.Tests {
                 Assert.Equal("--batch", Encoding.Unicode.GetString(b, s + 2, 2 * BitConverter.ToUInt16(b, s)));
             } finally { Integration.Uninstall(exe); }
         }
+
+        [Fact]
+        public void DeleteSelfLaterRemovesTheFolderOnlyWhenEmpty() {
+            string exe = NewExe(), bin = Path.GetDirectoryName(exe) + " bin", log = Path.Combine(bin, "args");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\necho \"$*\" > \"" + log + "\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(bin, "cmd.exe") + "\"").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            try { Integration.DeleteSelfLater(exe); } finally { Environment.SetEnvironmentVariable("PATH", path); }
+            for (int i = 0; i < 50 && !File.Exists(log); i++) System.Threading.Thread.Sleep(100);
+            // The stand-in gets the arguments split, without their quotes.
+            Assert.Equal("/c timeout /t 2 /nobreak > nul & del /f /q " + exe + " & rmdir /q " + Path.GetDirectoryName(exe),
+                         File.ReadAllText(log).TrimEnd('\n'));
+        }
     }
 }

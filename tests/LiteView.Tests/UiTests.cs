@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -109,6 +110,35 @@ namespace LiteView.Tests {
                 Assert.True(R.Pump(() => list.Items.Count == 2));
                 Assert.Equal(b, list.Items[1]);
             }
+        }
+
+        [Fact]
+        public void BatchWindowClosesWithItsButtonButNotWhileRunning() {
+            string a = Img("a.png", 10, 10, Color.Red, Color.Blue);
+            BatchDialog dlg = null;
+            int ticks = 0;
+            bool refused = false;
+            using (var timer = new Timer { Interval = 200 }) {
+                timer.Tick += delegate {
+                    dlg = Application.OpenForms.OfType<BatchDialog>().FirstOrDefault();
+                    if (dlg == null) return;
+                    if (++ticks == 1) {
+                        R.Set(dlg, "running", true);
+                        dlg.CancelButton.PerformClick();
+                        R.Set(dlg, "running", false);
+                    } else if (ticks == 2) {
+                        refused = dlg.Visible;
+                        dlg.CancelButton.PerformClick();
+                    } else dlg.Close();                       // the button did not close it
+                };
+                timer.Start();
+                R.Call(typeof(Program), "RunBatch", (object)new[] { a });
+            }
+            Assert.True(refused);
+            Assert.Equal(2, ticks);
+            // Lets RunBatch's pipe server end, so later tests get the pipe.
+            dlg.Dispose();
+            R.Call(typeof(Program), "SendToRunning", (object)new string[0]);
         }
     }
 
