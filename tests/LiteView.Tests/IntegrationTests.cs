@@ -99,7 +99,7 @@ namespace LiteView.Tests {
         public void DeleteSelfLaterRemovesTheFolderOnlyWhenEmpty() {
             string exe = NewExe(), bin = Path.GetDirectoryName(exe) + " bin", log = Path.Combine(bin, "args");
             Directory.CreateDirectory(bin);
-            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\necho \"$*\" > \"" + log + "\"\n");
+            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\necho \"$*\" > \"" + log + ".part\" && mv \"" + log + ".part\" \"" + log + "\"\n");
             System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(bin, "cmd.exe") + "\"").WaitForExit();
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
