@@ -134,6 +134,7 @@ namespace LiteView
                 g.FillRectangle(Brushes.White, 8, 8, 8, 8);
             }
             checker = new TextureBrush(b);
+            b.Dispose(); // the brush keeps its own copy of the tile
         }
 
         public Image Image { get { return img; } }
@@ -854,9 +855,11 @@ namespace LiteView
 
         protected override void Dispose(bool disposing)
         {
-            // Frees the cache, brush and timer; the displayed image is not disposed here.
+            // Stops the animation, frees the cache, brush and timer; the displayed image is not
+            // disposed here.
             if (disposing)
             {
+                if (img != null && animated) ImageAnimator.StopAnimate(img, OnFrameChanged);
                 DisposeScaled();
                 checker.Dispose();
                 hiQtimer.Dispose();

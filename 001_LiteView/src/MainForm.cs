@@ -806,7 +806,12 @@ namespace LiteView
         /// </summary>
         async void ShowIndex(int i, int dir)
         {
+            // A Save As from the save prompt re-lists the folder, possibly another one: the target
+            // is found again in the new list, and when it is not there the saved image stays.
+            var target = files[i];
             if (!ConfirmDiscard()) return;
+            i = files.IndexOf(target);
+            if (i < 0) return;
             index = i;
             var path = files[i];
             var token = ++loadToken;

@@ -37,6 +37,27 @@ namespace LiteView.Tests {
         }
 
         [Fact]
+        public void NextAfterSavingAnIcoAsPngBesideItShowsTheNextFile() {
+            Sh("convert", "-size 20x10 xc:red \"" + P("a.ico") + "\"");
+            Img("b.png", 20, 10, A, B);
+            using (var f = Open(P("a.ico")))
+            using (var timer = new Timer { Interval = 300 }) {
+                R.Call(f, "Transform", RotateFlipType.Rotate90FlipNone);
+                timer.Tick += delegate {                            // Yes to the prompt, then a.png in Save As
+                    Form d = Application.OpenForms.Cast<Form>().Last();
+                    if (d == f) return;
+                    ComboBox name = d.Controls.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    if (name != null) name.Text = P("a.png");
+                    d.AcceptButton.PerformClick();
+                };
+                timer.Start();
+                R.Call(f, "Navigate", 1);
+                Assert.True(R.Pump(() => Path_(f) == "b.png"));
+                Assert.Equal(new Size(10, 20), SizeOf(P("a.png")));
+            }
+        }
+
+        [Fact]
         public void RotateUndoesAndCropKeepsSelection() {
             using (var f = Open(Img("e.png", 40, 20, A, B))) {
                 R.Call(f, "Transform", RotateFlipType.Rotate90FlipNone);
