@@ -17,7 +17,7 @@ namespace LiteView {
             TextBox box = new TextBox {
                 Multiline = true, ReadOnly = true, WordWrap = false, Lines = lines,
                 BackColor = SystemColors.Window, Margin = new Padding(0),
-                ScrollBars = (ScrollBars)((w > maxW ? 1 : 0) | (h > maxH ? 2 : 0)),
+                ScrollBars = (w > maxW ? ScrollBars.Horizontal : ScrollBars.None) | (h > maxH ? ScrollBars.Vertical : ScrollBars.None),
                 Size = new Size(Math.Max(Ui.S(320), Math.Min(maxW, w)), Math.Min(maxH, h)) };
             Body.Controls.Add(box);
 

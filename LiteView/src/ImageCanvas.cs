@@ -213,7 +213,7 @@ namespace LiteView
             ClampOffsets();
         }
 
-        private Point Center { get { Size s = ClientSize; return new Point(s.Width / 2, ClientSize.Height / 2); } }
+        private Point Center { get { return new Point(ClientSize.Width / 2, ClientSize.Height / 2); } }
 
         public void ActualSize()
         {
@@ -278,8 +278,7 @@ namespace LiteView
         {
             if (img == null) return;
             float w = imgW * zoom, h = imgH * zoom;
-            int cw, ch;
-            cw = ClientSize.Width; ch = ClientSize.Height;
+            int cw = ClientSize.Width, ch = ClientSize.Height;
             offX = w <= cw ? (cw - w) / 2 : Math.Max(cw - w, Math.Min(0, offX));
             offY = h <= ch ? (ch - h) / 2 : Math.Max(ch - h, Math.Min(0, offY));
             offX = (float)Math.Round(offX);
@@ -329,7 +328,7 @@ namespace LiteView
         private bool EnsureScaled()
         {
             if (ScaledValid()) return true;
-            if ((long)ScaledW * ScaledH > (long)(80 * 1000 * 1000)) return false;
+            if ((long)ScaledW * ScaledH > 80 * 1000 * 1000) return false;
             DisposeScaled();
             try
             {

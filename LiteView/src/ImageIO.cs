@@ -175,7 +175,7 @@ namespace LiteView
                     ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
                     using (EncoderParameters ep = new EncoderParameters(1))
                     {
-                        ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+                        ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
                         copy.Save(ms, codec, ep);
                     }
                 }
